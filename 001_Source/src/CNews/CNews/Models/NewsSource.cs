@@ -1,0 +1,8 @@
+namespace CNews.Models
+{
+    public enum NewsSourceType
+    {
+        SixPark,
+        WenxueCity
+    }
+}

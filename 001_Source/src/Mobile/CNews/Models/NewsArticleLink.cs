@@ -1,0 +1,9 @@
+namespace CNews.Models
+{
+    public class NewsArticleLink
+    {
+        public string Title { get; set; }
+
+        public string Link { get; set; }
+    }
+}
