@@ -10,6 +10,88 @@ using System.IO;
 
 namespace WelriTia.Utility
 {
+    public class HttpRequestData
+    {
+        public HttpRequestData(string url)
+        {
+            this.Url = url;
+            this.RequestMethod = "GET";
+        }
+
+        public HttpRequestData(HttpRequestData requestData)
+        {
+            this.Url = requestData.Url;
+            this.Headers = requestData.Headers == null ? null : new Dictionary<string, string>(requestData.Headers);
+            this.Referer = requestData.Referer;
+            this.AllowRedirect = requestData.AllowRedirect;
+            this.ContentType = requestData.ContentType;
+            this.UserAgent = requestData.UserAgent;
+            this.RequestMethod = requestData.RequestMethod;
+            this.PostData = requestData.PostData;
+            this.AppendAuthenticateParametersToUrl = requestData.AppendAuthenticateParametersToUrl;
+        }
+
+        public string Url
+        {
+            get;
+            set;
+        }
+
+        public Dictionary<string, string> Headers
+        {
+            get;
+            set;
+        }
+
+        public string Referer
+        {
+            get;
+            set;
+        }
+
+        public bool AllowRedirect
+        {
+            get;
+            set;
+        }
+
+        public string ContentType
+        {
+            get;
+            set;
+        }
+
+        public string UserAgent
+        {
+            get;
+            set;
+        }
+
+        /// <summary>
+        /// "GET" or "POST"
+        /// </summary>
+        public string RequestMethod
+        {
+            get;
+            set;
+        }
+
+        /// <summary>
+        /// Body of a POST request
+        /// </summary>
+        public byte[] PostData
+        {
+            get;
+            set;
+        }
+
+        public bool AppendAuthenticateParametersToUrl
+        {
+            get;
+            set;
+        }
+    }
+
     public class HttpResponseData
     {
         public HttpResponseData(HttpStatusCode statusCode, List<byte> response, string contentType, Exception innerException)

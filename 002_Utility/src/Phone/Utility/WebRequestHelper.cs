@@ -543,7 +543,7 @@ namespace WelriTia.Utility
                     }
                     if (this.Response != null)
                     {
-                        this.Response.Close();
+                        // not closed: the callbacks still read its ResponseUri, which a closed response refuses
                         this.Response = null;
                     }
                 }

@@ -88,7 +88,7 @@ namespace WelriTia.Utility
                     RunningWebRequest.Add(request);
                 }
             }
-            else if (request.Priority < WebRequestPriority.High)
+            else if (request.Priority <= WebRequestPriority.High)
             {
                 // Queue the request            
                 lock (_lockObject)

@@ -165,7 +165,7 @@ namespace CNews
                         Title = "新闻频道"
                     };
 
-                    if (newsSource.Source == NewsSourceType._6Park)
+                    if (newsSource.Source == NewsSourceType.SixPark)
                     {
                         data.BackTitle = "留园网";
                         data.BackContent = "新闻速递";
@@ -179,7 +179,7 @@ namespace CNews
                     }
 
                     var uri = new StringBuilder();
-                    var title = newsSource.Source == NewsSourceType._6Park ? "留园网 - 新闻速递" : "文学城 - 新闻直通车";
+                    var title = newsSource.Source == NewsSourceType.SixPark ? "留园网 - 新闻速递" : "文学城 - 新闻直通车";
                     uri.AppendFormat("/NewsListPage.xaml?src={0}&title={1}&fromTile=1", newsSource.Description, System.Net.HttpUtility.UrlEncode(title));
 
                     ShellTile.Create(new Uri(uri.ToString(), UriKind.RelativeOrAbsolute), data);

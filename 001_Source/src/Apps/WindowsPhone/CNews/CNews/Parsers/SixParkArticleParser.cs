@@ -34,11 +34,11 @@ namespace CNews.Parsers
 
                 foreach (var node in doc.DocumentNode.DescendantNodes()) {
                     if (node.NodeType == HtmlNodeType.Comment) {
-                        if (node.InnerText.Contains("bodybegin")) {
+                        if (node.OuterHtml.Contains("bodybegin")) {
                             readarticle = true;
                             continue;
                         }
-                        else if (node.InnerText.Contains("bodyend"))
+                        else if (node.OuterHtml.Contains("bodyend"))
                             break;
                     }
 
