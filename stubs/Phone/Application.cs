@@ -142,12 +142,9 @@ namespace System.Windows.Threading
 
         internal Dispatcher()
         {
-            LastActive = DateTime.UtcNow;
             thread = new Thread(Run) { IsBackground = true, Name = "UI thread" };
             thread.Start();
         }
-
-        internal DateTime LastActive { get; private set; }
 
         internal bool IsIdle
         {
@@ -161,6 +158,7 @@ namespace System.Windows.Threading
 
         public void BeginInvoke(Action a)
         {
+            TextPhone.HandedOn();
             Interlocked.Increment(ref pending);
             queue.Add(a);
         }
@@ -209,7 +207,6 @@ namespace System.Windows.Threading
                 {
                     TextPhone.ReportUnhandled(e);
                 }
-                LastActive = DateTime.UtcNow;
                 Interlocked.Decrement(ref pending);
             }
         }

@@ -309,14 +309,14 @@ namespace Microsoft.Phone.Info
 {
     public static class DeviceExtendedProperties
     {
-        /// <summary>"ApplicationCurrentMemoryUsage" is the managed memory in use, in bytes.</summary>
+        /// <summary>"ApplicationCurrentMemoryUsage" is the managed memory in use (live after a collection), in bytes.</summary>
         public static object GetValue(string propertyName)
         {
             if (propertyName != "ApplicationCurrentMemoryUsage")
             {
                 throw new ArgumentOutOfRangeException(propertyName);
             }
-            return GC.GetTotalMemory(false);
+            return GC.GetTotalMemory(true);
         }
     }
 }

@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
+using System.Net;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
@@ -18,9 +19,11 @@ namespace Stubs
 {
     public class TextPhone
     {
-        private static readonly TimeSpan Quiet = TimeSpan.FromMilliseconds(300);
-        private static int requestsInFlight;
-        private static DateTime lastResponse = DateTime.UtcNow;
+        private static readonly TimeSpan Quiet = TimeSpan.FromMilliseconds(200);
+        private static readonly TimeSpan Stuck = TimeSpan.FromSeconds(2);
+        private static int requestsMade;
+        private static int requestsAnswered;
+        private static int answersHandedOn;
 
         private readonly Func<PhoneApplicationFrame> startApp;
         private readonly List<string> notes = new List<string>();
@@ -28,17 +31,14 @@ namespace Stubs
 
         static TextPhone()
         {
-            // HttpWebRequest's requests, so that the screen waits for their answers
+            // The phone watches its network: each http request from its making, through its answer,
+            // until the app hands the answer on to the UI thread.
+            WebRequest.RegisterPrefix("http://", new RequestWatch());
             ActivitySource.AddActivityListener(new ActivityListener()
             {
                 ShouldListenTo = source => source.Name == "System.Net.Http",
                 Sample = (ref ActivityCreationOptions<ActivityContext> options) => ActivitySamplingResult.AllData,
-                ActivityStarted = activity => Interlocked.Increment(ref requestsInFlight),
-                ActivityStopped = activity =>
-                {
-                    lastResponse = DateTime.UtcNow;
-                    Interlocked.Decrement(ref requestsInFlight);
-                }
+                ActivityStopped = activity => Interlocked.Increment(ref requestsAnswered)
             });
         }
 
@@ -103,19 +103,40 @@ namespace Stubs
             return OnUiThread(Render);
         }
 
+        /// <summary>Waits until the UI thread has been idle for a while and each request's answer has been
+        /// handed on to it (a request that shows no progress for two seconds no longer counts).</summary>
         public void WaitIdle()
         {
             DateTime deadline = DateTime.UtcNow.AddSeconds(30);
+            DateTime quietSince = DateTime.UtcNow;
+            DateTime changedAt = DateTime.UtcNow;
+            int lastState = -1;
             while (DateTime.UtcNow < deadline)
             {
                 Thread.Sleep(20);
-                System.Windows.Threading.Dispatcher ui = Deployment.Current.Dispatcher;
-                DateTime last = ui.LastActive > lastResponse ? ui.LastActive : lastResponse;
-                if (ui.IsIdle && Volatile.Read(ref requestsInFlight) == 0 && DateTime.UtcNow - last > Quiet)
+                int state = requestsMade * 31 * 31 + requestsAnswered * 31 + answersHandedOn;
+                bool uiIdle = Deployment.Current.Dispatcher.IsIdle;
+                if (state != lastState)
+                {
+                    lastState = state;
+                    changedAt = DateTime.UtcNow;
+                }
+                bool waiting = Volatile.Read(ref answersHandedOn) < Volatile.Read(ref requestsMade) && DateTime.UtcNow - changedAt < Stuck;
+                if (!uiIdle || waiting)
+                {
+                    quietSince = DateTime.UtcNow;
+                }
+                else if (DateTime.UtcNow - quietSince > Quiet)
                 {
                     return;
                 }
             }
+        }
+
+        /// <summary>The UI thread was handed work: the answers so far have come through.</summary>
+        internal static void HandedOn()
+        {
+            Volatile.Write(ref answersHandedOn, Volatile.Read(ref requestsAnswered));
         }
 
         internal static void Say(string text)
@@ -154,6 +175,15 @@ namespace Stubs
         private static T OnUiThread<T>(Func<T> action)
         {
             return Deployment.Current.Dispatcher.Invoke(action);
+        }
+
+        private sealed class RequestWatch : IWebRequestCreate
+        {
+            public WebRequest Create(Uri uri)
+            {
+                Interlocked.Increment(ref requestsMade);
+                return WebRequest.CreateHttp(uri);
+            }
         }
 
         private bool Gesture(string verb, string argument)
