@@ -86,6 +86,11 @@ namespace CNews.Tests
                 {
                     Task<bool> loadingShown = Task.Run(() =>
                     {
+                        if (!SpinWait.SpinUntil(down.Pending, 10000))
+                        {
+                            down.Stop();
+                            return false;
+                        }
                         using (TcpClient request = down.AcceptTcpClient())
                         {
                             var progressBar = (UIElement)((FrameworkElement)phone.Frame.Content).FindName("progressBar");
@@ -128,9 +133,12 @@ namespace CNews.Tests
             Assert.Contains("src=6park", tile.NavigationUri.ToString());
             Assert.Contains("fromTile=1", tile.NavigationUri.ToString());
 
-            string unpinned = phone.Do("tap unpin from start");
+            phone.MessageBoxAnswer = MessageBoxResult.Cancel;
+            Assert.Contains("从手机主页删除快捷图标", phone.Do("tap unpin from start"));
+            Assert.Contains(tile, ShellTile.ActiveTiles);
 
-            Assert.Contains("从手机主页删除快捷图标", unpinned);
+            phone.MessageBoxAnswer = MessageBoxResult.OK;
+            phone.Do("tap unpin from start");
             Assert.DoesNotContain(ShellTile.ActiveTiles, t => t.NavigationUri.ToString().Contains("src=6park"));
         }
 
@@ -298,7 +306,8 @@ namespace CNews.Tests
                 Assert.Equal("/hold/high", server.Next());
                 server.Release(4);
                 Assert.Equal("/hold/d", server.Next());
-                string[] results = Enumerable.Range(0, 6).Select(i => done.Take()).ToArray();
+                string result;
+                string[] results = Enumerable.Range(0, 6).Select(i => done.TryTake(out result, 10000) ? result : null).ToArray();
                 Assert.Contains(server.Url + "/now hello", results);
                 Assert.Contains(server.Url + "/hold/high held /hold/high", results);
             }

@@ -51,15 +51,8 @@ namespace System.Windows.Controls
             get { return content; }
             set
             {
-                if (content != null)
-                {
-                    OnChildRemoved(0, content);
-                }
+                ReplaceChild(content, value);
                 content = value;
-                if (value != null)
-                {
-                    OnChildAdded(0, value);
-                }
             }
         }
 
@@ -130,15 +123,8 @@ namespace System.Windows.Controls
             get { return child; }
             set
             {
-                if (child != null)
-                {
-                    OnChildRemoved(0, child);
-                }
+                ReplaceChild(child, value);
                 child = value;
-                if (value != null)
-                {
-                    OnChildAdded(0, value);
-                }
             }
         }
 

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Windows.Input;
-using System.Windows.Media;
 
 namespace System.Windows.Markup
 {
@@ -401,6 +400,19 @@ namespace System.Windows
             if (element != null && element.parent == this)
             {
                 element.Parent = null;
+            }
+        }
+
+        /// <summary>For a single child: the old one leaves, the new one comes.</summary>
+        internal void ReplaceChild(object oldChild, object newChild)
+        {
+            if (oldChild != null)
+            {
+                OnChildRemoved(0, oldChild);
+            }
+            if (newChild != null)
+            {
+                OnChildAdded(0, newChild);
             }
         }
 
