@@ -57,7 +57,7 @@ namespace CNews.Tests
             Assert.DoesNotContain("animated picture", screen);
 
             ballast = null;
-            Assert.Contains("<animated picture 120x80>", phone.Do("tap 加载图像"));
+            Assert.Contains("<animated picture 120x80, 2 frames>", phone.Do("tap 加载图像"));
         }
     }
 }

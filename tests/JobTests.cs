@@ -189,7 +189,7 @@ namespace CNews.Tests
             string[] first = TestPhone.SitesSee(() => screen = phone.Do("select 1"));
 
             Assert.Contains("<picture 440x330>", screen);
-            Assert.Contains("<animated picture 90x60>", screen);
+            Assert.Contains("<animated picture 90x60, 2 frames>", screen);
             Assert.Contains("[图像加载失败，点击这里重新加载]", screen);
             const string referer = "  Referer: http://www.wenxuecity.com/news/2012/05/01/1854321.html";
             Assert.Equal(new[]
@@ -207,7 +207,7 @@ namespace CNews.Tests
 
             Assert.DoesNotContain(again, r => r.Contains("discovery.png") || r.Contains("flag.gif"));
             Assert.Contains("<picture 440x330>", screen);
-            Assert.Contains("<animated picture 90x60>", screen);
+            Assert.Contains("<animated picture 90x60, 2 frames>", screen);
         }
 
         [Fact]

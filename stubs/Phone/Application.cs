@@ -18,12 +18,9 @@ namespace System.Windows
         public ApplicationUnhandledExceptionEventArgs(Exception ex, bool handled)
         {
             ExceptionObject = ex;
-            Handled = handled;
         }
 
         public Exception ExceptionObject { get; set; }
-
-        public bool Handled { get; set; }
     }
 
     public class Application
@@ -252,8 +249,6 @@ namespace System.Windows.Navigation
         public Uri Uri { get; private set; }
 
         public Exception Exception { get; private set; }
-
-        public bool Handled { get; set; }
     }
 
     /// <summary>The query of the page's uri, as it stands there.</summary>

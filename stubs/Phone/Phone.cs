@@ -223,10 +223,9 @@ namespace Microsoft.Phone.Shell
     {
         private static readonly List<ShellTile> tiles = new List<ShellTile>();
 
-        private ShellTile(Uri navigationUri, StandardTileData data)
+        private ShellTile(Uri navigationUri)
         {
             NavigationUri = navigationUri;
-            Data = data;
         }
 
         public static IEnumerable<ShellTile> ActiveTiles
@@ -242,14 +241,12 @@ namespace Microsoft.Phone.Shell
 
         public Uri NavigationUri { get; private set; }
 
-        internal StandardTileData Data { get; private set; }
-
         /// <summary>Pins the tile; the phone shows Start, and Back returns to the page.</summary>
         public static void Create(Uri navigationUri, StandardTileData initialData)
         {
             lock (tiles)
             {
-                tiles.Add(new ShellTile(navigationUri, initialData));
+                tiles.Add(new ShellTile(navigationUri));
             }
             TextPhone.Say(string.Format("Start shows the new tile {0} ({1} / {2}) for {3}; back to the app",
                 initialData.Title, initialData.BackTitle, initialData.BackContent, navigationUri));
@@ -271,7 +268,7 @@ namespace Microsoft.Phone.Shell
             {
                 if (tiles.Count == 0)
                 {
-                    tiles.Add(new ShellTile(startPage, new StandardTileData()));
+                    tiles.Add(new ShellTile(startPage));
                 }
             }
         }

@@ -110,18 +110,18 @@ namespace Stubs
             DateTime deadline = DateTime.UtcNow.AddSeconds(30);
             DateTime quietSince = DateTime.UtcNow;
             DateTime changedAt = DateTime.UtcNow;
-            int lastState = -1;
+            Tuple<int, int, int> lastState = null;
             while (DateTime.UtcNow < deadline)
             {
                 Thread.Sleep(20);
-                int state = requestsMade * 31 * 31 + requestsAnswered * 31 + answersHandedOn;
+                Tuple<int, int, int> state = Tuple.Create(requestsMade, requestsAnswered, answersHandedOn);
                 bool uiIdle = Deployment.Current.Dispatcher.IsIdle;
-                if (state != lastState)
+                if (!state.Equals(lastState))
                 {
                     lastState = state;
                     changedAt = DateTime.UtcNow;
                 }
-                bool waiting = Volatile.Read(ref answersHandedOn) < Volatile.Read(ref requestsMade) && DateTime.UtcNow - changedAt < Stuck;
+                bool waiting = state.Item3 < state.Item1 && DateTime.UtcNow - changedAt < Stuck;
                 if (!uiIdle || waiting)
                 {
                     quietSince = DateTime.UtcNow;
@@ -308,10 +308,14 @@ namespace Stubs
             {
                 lines.Add("[" + ((ButtonBase)element).Content + "]");
             }
-            else if (element is Image || element is AnimatedImage)
+            else if (element is Image)
             {
-                FrameworkElement picture = (FrameworkElement)element;
-                lines.Add(string.Format("<{0} {1:0}x{2:0}>", element is Image ? "picture" : "animated picture", picture.Width, picture.Height));
+                lines.Add(string.Format("<picture {0:0}x{1:0}>", ((Image)element).Width, ((Image)element).Height));
+            }
+            else if (element is AnimatedImage)
+            {
+                AnimatedImage animation = (AnimatedImage)element;
+                lines.Add(string.Format("<animated picture {0:0}x{1:0}, {2} frames>", animation.Width, animation.Height, animation.Source.FrameCount));
             }
             else if (element is ProgressBar)
             {

@@ -226,7 +226,7 @@ namespace System.Windows
             throw new InvalidOperationException("No type for the XAML element " + name);
         }
 
-        internal static object FromString(string value, Type type)
+        private static object FromString(string value, Type type)
         {
             if (type == typeof(string) || type == typeof(object))
             {
