@@ -82,8 +82,9 @@ namespace Stubs
 
                 string file = Path.Combine(root, url.Host, url.AbsolutePath.TrimStart('/'));
                 file = url.AbsolutePath.EndsWith("/") ? Path.Combine(file, "index.html") : file;
-                byte[] body = File.Exists(file) ? File.ReadAllBytes(file) : Encoding.ASCII.GetBytes("Not found");
-                string status = File.Exists(file) ? "200 OK" : "404 Not Found";
+                bool found = File.Exists(file);
+                byte[] body = found ? File.ReadAllBytes(file) : Encoding.ASCII.GetBytes("Not found");
+                string status = found ? "200 OK" : "404 Not Found";
                 stream.Write(Encoding.ASCII.GetBytes("HTTP/1.1 " + status + "\r\nContent-Length: " + body.Length
                     + "\r\nContent-Type: " + ContentType(file) + "\r\nConnection: close\r\n\r\n"));
                 stream.Write(body);
