@@ -38,7 +38,7 @@ namespace Stubs
             {
                 ShouldListenTo = source => source.Name == "System.Net.Http",
                 Sample = (ref ActivityCreationOptions<ActivityContext> options) => ActivitySamplingResult.AllData,
-                ActivityStopped = activity => Interlocked.Increment(ref requestsAnswered)
+                ActivityStopped = activity => Answered()
             });
         }
 
@@ -130,6 +130,18 @@ namespace Stubs
                 {
                     return;
                 }
+            }
+        }
+
+        /// <summary>A request was answered. A redirect's legs are answers to one request: the answers never
+        /// outnumber the requests made.</summary>
+        private static void Answered()
+        {
+            int answered = Volatile.Read(ref requestsAnswered);
+            while (answered < Volatile.Read(ref requestsMade)
+                && Interlocked.CompareExchange(ref requestsAnswered, answered + 1, answered) != answered)
+            {
+                answered = Volatile.Read(ref requestsAnswered);
             }
         }
 
