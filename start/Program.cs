@@ -37,7 +37,7 @@ namespace CNews.Start
                 }
 
                 TextPhone phone = StartApp();
-                Console.WriteLine("Gestures: tap LABEL, select N, hold N, doubletap Y, back, tile N, show");
+                Console.WriteLine("Gestures: " + TextPhone.Gestures);
                 Console.WriteLine(phone.Screen());
                 for (string line = Console.ReadLine(); line != null; line = Console.ReadLine())
                 {

@@ -290,7 +290,7 @@ namespace CNews.Tests
             {
                 WebRequestManager manager = new WebRequestManager();
                 var done = new System.Collections.Concurrent.BlockingCollection<string>();
-                WebRequestCallback callback = r => done.Add(r.RequestData.Url + " " + (r.ResponseData.Response == null ? "null" : System.Text.Encoding.UTF8.GetString(r.ResponseData.Response.ToArray())));
+                WebRequestCallback callback = r => done.Add(r.RequestData.Url + " " + (r.ResponseData.Response == null ? "null" : WebRequestTests.Text(r)));
                 foreach (string image in new[] { "/hold/a", "/hold/b", "/hold/c", "/hold/d" })
                 {
                     manager.QueueRequest(callback, new HttpRequestData(server.Url + image), WebRequestPriority.ImageDownloadPriority);

@@ -18,7 +18,7 @@ namespace CNews.Tests
             return done.Task.Result;
         }
 
-        private static string Text(WebRequestHelper request)
+        internal static string Text(WebRequestHelper request)
         {
             return Encoding.UTF8.GetString(request.ResponseData.Response.ToArray());
         }

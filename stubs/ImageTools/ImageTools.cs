@@ -30,7 +30,8 @@ namespace ImageTools
             {
                 MemoryStream data = new MemoryStream();
                 stream.CopyTo(data);
-                IImageDecoder decoder = Decoders.GetAvailableDecoders().FirstOrDefault(d => d.IsSupportedFileFormat(data.ToArray()));
+                byte[] header = data.ToArray();
+                IImageDecoder decoder = Decoders.GetAvailableDecoders().FirstOrDefault(d => d.IsSupportedFileFormat(header));
                 if (decoder == null)
                 {
                     throw new NotSupportedException("No decoder knows this image format.");

@@ -19,6 +19,8 @@ namespace Stubs
 {
     public class TextPhone
     {
+        public const string Gestures = "tap LABEL, select N, hold N, doubletap Y, back, tile N, show";
+
         private static readonly TimeSpan Quiet = TimeSpan.FromMilliseconds(200);
         private static readonly TimeSpan Stuck = TimeSpan.FromSeconds(2);
         private static int requestsMade;
@@ -226,7 +228,7 @@ namespace Stubs
                     Frame.GoBack();
                     break;
                 default:
-                    throw new InvalidOperationException("gestures are tap LABEL, select N, hold N, doubletap Y, back, tile N, show");
+                    throw new InvalidOperationException("gestures are " + Gestures);
             }
             return true;
         }
