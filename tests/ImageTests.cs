@@ -1,7 +1,9 @@
 using System;
 using System.IO;
+using System.Text;
 using System.Windows;
 using CNews.Control;
+using SkiaSharp;
 using Stubs;
 using Xunit;
 
@@ -10,8 +12,6 @@ namespace CNews.Tests
     /// <summary>NewImageWrapper2's queue and its switch to manual load.</summary>
     public class ImageTests
     {
-        private byte[] ballast;
-
         [Fact]
         public void Pictures_LoadOneAtATime()
         {
@@ -42,22 +42,42 @@ namespace CNews.Tests
         }
 
         [Fact]
-        public void PastTheMemoryLimit_TheRestSwitchToManualLoad()
+        public void PastTheMemoryLimit_TheRestSwitchToManualLoad_AndTheFirstPictureIsGivenBack()
         {
-            TextPhone phone = TestPhone.Start();
-            phone.Do("tap 留园网 - 新闻速递");
-            ArticleContentViewer.ClearLoadingStack();
-            ballast = new byte[90 * 1024 * 1024];
-            ballast[ballast.Length - 1] = 1;
+            string article = "<div id='postbody'><p><img src='big.png'></p><p><img src='small.png'></p><p><img src='third.png'></p></div>";
+            byte[] big = Png(5200), small = Png(100);
+            Func<string, byte[]> answer = path => path.EndsWith(".html") ? Encoding.UTF8.GetBytes(article) : path.EndsWith("big.png") ? big : small;
+            using (var server = new TestServer() { HoldAnswer = answer })
+            {
+                server.Release(100);
+                TextPhone phone = TestPhone.Start();
+                ArticleContentViewer.ClearLoadingStack();
+                string link = server.Url + "/hold/www.wenxuecity.com/" + Guid.NewGuid().ToString("N") + "/article.html";
+                phone.Launch(new Uri("/NewsPage.xaml?title=big&link=" + WelriTia.Utility.HttpUtility.UrlEncode(link), UriKind.Relative));
 
-            string screen = phone.Do("select 1");
+                string screen = phone.Screen();
+                Assert.Contains("<picture 440x440>", screen);
+                Assert.Equal(2, screen.Split("[加载图像]").Length - 1);
 
-            Assert.Contains("<picture 440x293>", screen);
-            Assert.Equal(2, screen.Split("[加载图像]").Length - 1);
-            Assert.DoesNotContain("animated picture", screen);
+                screen = phone.Do("tap 加载图像");
+                Assert.DoesNotContain("<picture 440x440>", screen);
+                Assert.Contains("<picture 100x100>", screen);
+                Assert.Equal(2, screen.Split("[加载图像]").Length - 1);
 
-            ballast = null;
-            Assert.Contains("<animated picture 120x80, 2 frames>", phone.Do("tap 加载图像"));
+                screen = phone.Do("tap 加载图像");
+                Assert.Contains("<picture 440x440>\n<picture 100x100>\n[加载图像]", screen.Replace("\r", ""));
+                ArticleContentViewer.ClearLoadingStack();
+            }
+        }
+
+        /// <summary>A one-colour square PNG: small as a file, side × side × 4 bytes once decoded.</summary>
+        private static byte[] Png(int side)
+        {
+            using (var bitmap = new SKBitmap(side, side))
+            {
+                bitmap.Erase(SKColors.SteelBlue);
+                return bitmap.Encode(SKEncodedImageFormat.Png, 100).ToArray();
+            }
         }
     }
 }

@@ -72,6 +72,20 @@ namespace CNews.Tests
             }, parser.ArticleElements.Select(e => e.ElementType + " " + (e.ElementType == ArticleContentElementType.Text ? Weight(e.FontWeight) + " " + e.Text : " " + e.Link)));
         }
 
+        [Fact]
+        public void BothArticleParsers_ShowABoldOrALinkThatEndsItsParagraph_Once()
+        {
+            const string paragraphs = "<p>一<b>粗体</b></p><p>二<a href='x'>链接</a></p>";
+            var sixPark = new SixParkArticleParser("http://www.6park.com/news/messages/1.html");
+            var ct = new CTArticleParser("http://www.wenxuecity.com/news/2012/05/01/1.html");
+
+            sixPark.Parse("<div><!--bodybegin-->" + paragraphs + "<p>三<font color=E6E6DD>mark</font></p><p>四</p><!--bodyend--></div>");
+            ct.Parse("<div id='postbody'>" + paragraphs + "<p>四</p></div>");
+
+            Assert.Equal(new[] { "一", "粗体", "二\n链接\n三\n四" }, sixPark.ArticleElements.Select(e => e.Text));
+            Assert.Equal(new[] { "一", "粗体", "二\n链接\n四" }, ct.ArticleElements.Select(e => e.Text));
+        }
+
         private static string Weight(FontWeight weight)
         {
             return weight == FontWeights.Bold ? "Bold" : weight == FontWeights.Black ? "Black" : "Normal";

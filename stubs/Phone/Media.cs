@@ -1,7 +1,9 @@
 // Stands in for Silverlight's System.Windows.Media and Media.Imaging, with Microsoft.Phone's SaveJpeg:
 // pictures are decoded and encoded by SkiaSharp, so they have their real pixel size and bytes that
 // are no picture fail as they do on the phone.
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using SkiaSharp;
 
 namespace System.Windows.Media
@@ -65,7 +67,27 @@ namespace System.Windows.Media.Imaging
 {
     public abstract class BitmapSource : ImageSource
     {
+        private static readonly List<WeakReference<BitmapSource>> created = new List<WeakReference<BitmapSource>>();
+
+        protected BitmapSource()
+        {
+            lock (created)
+            {
+                created.Add(new WeakReference<BitmapSource>(this));
+            }
+        }
+
         internal SKBitmap Bitmap { get; set; }
+
+        /// <summary>The decoded pixels of the pictures that the app still holds, 4 bytes a pixel as on the phone.</summary>
+        internal static long HeldPixelBytes()
+        {
+            lock (created)
+            {
+                created.RemoveAll(held => !held.TryGetTarget(out _));
+                return created.Sum(held => held.TryGetTarget(out BitmapSource source) ? (long)source.PixelWidth * source.PixelHeight * 4 : 0);
+            }
+        }
 
         public int PixelWidth
         {

@@ -306,14 +306,15 @@ namespace Microsoft.Phone.Info
 {
     public static class DeviceExtendedProperties
     {
-        /// <summary>"ApplicationCurrentMemoryUsage" is the managed memory in use (live after a collection), in bytes.</summary>
+        /// <summary>"ApplicationCurrentMemoryUsage" is the managed memory in use (live after a collection) and the
+        /// pixels of the pictures that the app still holds, in bytes.</summary>
         public static object GetValue(string propertyName)
         {
             if (propertyName != "ApplicationCurrentMemoryUsage")
             {
                 throw new ArgumentOutOfRangeException(propertyName);
             }
-            return GC.GetTotalMemory(true);
+            return GC.GetTotalMemory(true) + System.Windows.Media.Imaging.BitmapSource.HeldPixelBytes();
         }
     }
 }

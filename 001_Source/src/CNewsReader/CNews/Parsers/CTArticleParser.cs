@@ -55,12 +55,12 @@ namespace CNews.Parsers
                             else if (sibling.Name == "b")
                             {
                                 AddTextElement(sibling.InnerText, FontWeights.Black);
-                                expectedNextSibling = sibling.NextSibling;
+                                expectedNextSibling = NodeAfterSubtree(sibling);
                             }
                             else if (sibling.Name == "a")
                             {
                                 AddTextElement(sibling.InnerText, weight);
-                                expectedNextSibling = sibling.NextSibling;
+                                expectedNextSibling = NodeAfterSubtree(sibling);
                             }
                         }
                     }

@@ -72,15 +72,15 @@ namespace CNews.Parsers
                     // tag directly to the end of the block with div tag 
                     else if (node.Name == "font" && node.Attributes["color"] != null
                         && node.Attributes["color"].Value == "E6E6DD") {
-                        traceNode = node.NextSibling;
+                        traceNode = NodeAfterSubtree(node);
                     }
                     else if (node.Name == "b") {
                         AddTextElement(node.InnerText, FontWeights.Bold);
-                        traceNode = node.NextSibling;
+                        traceNode = NodeAfterSubtree(node);
                     }
                     else if (node.Name == "a") {
                         AddTextElement(node.InnerText, curFontWeigt);
-                        traceNode = node.NextSibling;
+                        traceNode = NodeAfterSubtree(node);
                     }
                 }
 
