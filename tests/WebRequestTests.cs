@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net;
 using System.Text;
 using System.Threading.Tasks;
@@ -51,6 +53,7 @@ namespace CNews.Tests
             using (var server = new TestServer())
             {
                 Assert.Equal("新闻 compressed", Text(Run(new HttpRequestData(server.Url + "/gzip"))));
+                Assert.Null(Run(new HttpRequestData(server.Url + "/gzip/broken")).ResponseData.Response);
             }
         }
 
@@ -80,9 +83,14 @@ namespace CNews.Tests
                 Assert.Equal(HttpStatusCode.NotFound, missing.ResponseData.StatusCode);
             }
             WebRequestHelper refused = Run(new HttpRequestData("http://127.0.0.1:" + TestServer.FreePort() + "/"));
+            WebRequestHelper malformed = Run(new HttpRequestData("http://bad host/"));
+            WebRequestHelper noBody = Run(new HttpRequestData("http://127.0.0.1:" + TestServer.FreePort() + "/") { RequestMethod = "POST" });
 
             Assert.Null(refused.ResponseData.Response);
             Assert.NotNull(refused.ResponseData.InnerExpception);
+            Assert.Null(malformed.ResponseData.Response);
+            Assert.NotNull(malformed.ResponseData.InnerExpception);
+            Assert.Null(noBody.ResponseData.Response);
         }
 
         [Fact]
@@ -107,11 +115,31 @@ namespace CNews.Tests
                 server.Release();
                 Assert.Equal("/hold/5", server.Next());
 
+                // a waiting request is cancelled with the running ones, and does not take their place
+                manager.QueueRequest(callback, new HttpRequestData(server.Url + "/hold/6"), WebRequestPriority.ImageDownloadPriority);
                 manager.CancelAllRequests();
-                server.Release(3);
+                server.Release(10);
                 Assert.Null(server.Next(500));
                 Assert.Single(calledBack);
                 Assert.DoesNotContain(server.Url + "/hold/cancelled", calledBack);
+            }
+        }
+
+        [Fact]
+        public void Manager_GoesOn_WhenARequestCannotStart_OrItsCallbackThrows()
+        {
+            using (var server = new TestServer())
+            {
+                var manager = new WebRequestManager();
+                manager.QueueRequest(r => { }, new HttpRequestData("http://bad host/"), WebRequestPriority.ImageDownloadPriority);
+                manager.QueueRequest(r => { throw new InvalidOperationException(); }, new HttpRequestData(server.Url + "/throws"), WebRequestPriority.ImageDownloadPriority);
+                foreach (string path in new[] { "/hold/1", "/hold/2", "/hold/3" })
+                {
+                    manager.QueueRequest(r => { }, new HttpRequestData(server.Url + path), WebRequestPriority.ImageDownloadPriority);
+                }
+
+                string[] started = { server.Next(), server.Next(), server.Next(), server.Next() };
+                Assert.Equal(new[] { "/hold/1", "/hold/2", "/hold/3", "/throws" }, started.OrderBy(p => p, StringComparer.Ordinal));
             }
         }
     }

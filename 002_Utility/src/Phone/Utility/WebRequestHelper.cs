@@ -272,6 +272,9 @@ namespace WelriTia.Utility
             catch (Exception ex)
             {
                 Logger.Log(ex.ToString());
+                // the request never went out: report the failure as the callbacks of a sent one would
+                this.httpResponsesData.InnerExpception = ex;
+                System.Threading.ThreadPool.QueueUserWorkItem(state => ProcessCurrentRequestFailure());
             }
 
             return isRequestSent;
@@ -280,12 +283,20 @@ namespace WelriTia.Utility
         private void PostRequestReady(IAsyncResult asyncResult)
         {
             HttpWebRequest request = asyncResult.AsyncState as HttpWebRequest;
-            Stream requestStream = request.EndGetRequestStream(asyncResult);
-            requestStream.Write(this.httpRequestsData.PostData, 0, this.httpRequestsData.PostData.Length);
-            requestStream.Flush();
-            requestStream.Close();
+            try
+            {
+                Stream requestStream = request.EndGetRequestStream(asyncResult);
+                requestStream.Write(this.httpRequestsData.PostData, 0, this.httpRequestsData.PostData.Length);
+                requestStream.Flush();
+                requestStream.Close();
 
-            request.BeginGetResponse(new AsyncCallback(WebResponseReady), null);
+                request.BeginGetResponse(new AsyncCallback(WebResponseReady), null);
+            }
+            catch (Exception ex)
+            {
+                this.httpResponsesData.InnerExpception = ex;
+                ProcessCurrentRequestFailure();
+            }
         }
 
         private void WebResponseReady(IAsyncResult result)
@@ -448,7 +459,11 @@ namespace WelriTia.Utility
                     ProcessCurrentRequestComplete();
                 }
             }
-            catch (System.Exception) { /* Actually eating up exception */ }
+            catch (System.Exception ex)
+            {
+                // Actually eating up a callback's exception, after the manager has gone on
+                Logger.Log(ex.ToString());
+            }
         }
         /// <summary>
         /// Process web request failure
@@ -481,14 +496,14 @@ namespace WelriTia.Utility
                 webRequestsCompleted = true;
             }
 
-            if (callback != null)
-            {
-                callback(this);
-            }
-
             if (WebRequestManagerCallback != null)
             {
                 WebRequestManagerCallback(this);
+            }
+
+            if (callback != null)
+            {
+                callback(this);
             }
         }
 
@@ -501,7 +516,16 @@ namespace WelriTia.Utility
             {
                 DateTime start = DateTime.Now;
                 Logger.Log(string.Format("{0}:{1}, decoding", start.Second, start.Millisecond));
-                this.httpResponsesData.DecompressData();
+                try
+                {
+                    this.httpResponsesData.DecompressData();
+                }
+                catch (Exception ex)
+                {
+                    // a body that does not decompress is a failed request
+                    this.httpResponsesData.Response = null;
+                    this.httpResponsesData.InnerExpception = ex;
+                }
                 DateTime end = DateTime.Now;
                 Logger.Log(string.Format("{0}:{1}, decoding done", end.Second, end.Millisecond));
             }

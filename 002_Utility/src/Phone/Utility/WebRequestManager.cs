@@ -82,9 +82,9 @@ namespace WelriTia.Utility
             if (request.Priority == WebRequestPriority.Highest)
             {
                 // Issue highest priority request right away
-                request.StartAsyncRequest();
                 lock (_lockObject)
                 {
+                    request.StartAsyncRequest();
                     RunningWebRequest.Add(request);
                 }
             }
@@ -131,6 +131,7 @@ namespace WelriTia.Utility
                     WebRequestQueue.Remove(request);
                 }
             }
+            ProcessRequest();
         }
 
         /// <summary>
@@ -148,6 +149,7 @@ namespace WelriTia.Utility
                     request.WebRequestManagerCallback = null;
                 }
             }
+            ProcessRequest();
         }
 
         /// <summary>
@@ -155,8 +157,6 @@ namespace WelriTia.Utility
         /// </summary>
         public void CancelAllRequests()
         {
-            CancelAllRunningRequests();
-
             lock (_lockObject)
             {
                 foreach (WebRequestHelper request in WebRequestQueue.ToArray())
@@ -166,6 +166,8 @@ namespace WelriTia.Utility
                     request.WebRequestManagerCallback = null;
                 }
             }
+
+            CancelAllRunningRequests();
         }
 
         /// <summary>
