@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Text;
 using System.Windows;
+using System.Windows.Controls;
 using CNews.Control;
 using SkiaSharp;
 using Stubs;
@@ -13,31 +14,41 @@ namespace CNews.Tests
     public class ImageTests
     {
         [Fact]
-        public void Pictures_LoadOneAtATime()
+        public void Pictures_LoadOneAtATime_AndARetryTakesTheSecondLink()
         {
             TextPhone phone = TestPhone.Start();
             phone.Do("tap 留园网 - 新闻速递");
+            phone.Do("select 2");
+            var panel = (Panel)((FrameworkElement)((ScrollViewer)((FrameworkElement)phone.Frame.Content).FindName("ArticleScrollViewer")).Content).FindName("RootPanel");
             byte[] png = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "NewsSites/www.6park.com/pic/2012/economy.png"));
-            using (var server = new TestServer() { HoldAnswer = path => png })
+            using (var server = new TestServer() { HoldAnswer = path => path.EndsWith("bad.png") ? Encoding.UTF8.GetBytes("no picture") : png })
             {
                 ArticleContentViewer.ClearLoadingStack();
-                string run = Guid.NewGuid().ToString("N");
-                Deployment.Current.Dispatcher.BeginInvoke(() =>
-                {
-                    for (int i = 1; i <= 3; i++)
-                    {
-                        NewImageWrapper2.AddImage(server.Url + "/hold/" + run + i + ".png", null, null, false);
-                    }
-                });
+                string run = server.Url + "/hold/" + Guid.NewGuid().ToString("N");
+                Action<string, string> add = (link, link2) => Deployment.Current.Dispatcher.BeginInvoke(
+                    () => panel.Children.Add(NewImageWrapper2.AddImage(run + link, link2 == null ? null : run + link2, null, link2 != null)));
+                add("1bad.png", "1good.png");
+                add("2.png", null);
 
-                Assert.EndsWith("1.png", server.Next());
+                Assert.EndsWith("1bad.png", server.Next());
                 Assert.Null(server.Next(500));
                 server.Release();
                 Assert.EndsWith("2.png", server.Next());
+                add("3.png", null);
+                Assert.Null(server.Next(500));
+                server.Release();
+                Assert.EndsWith("3.png", server.Next());
+                add("4.png", null);
                 Assert.Null(server.Next(500));
                 server.Release(2);
-                Assert.EndsWith("3.png", server.Next());
-                phone.WaitIdle();
+                Assert.EndsWith("4.png", server.Next());
+                Assert.Contains("[图像加载失败，点击这里重新加载]", phone.Screen());
+
+                server.Release(10);
+                string screen = phone.Do("tap 图像加载失败");
+                Assert.EndsWith("1good.png", server.Next());
+                Assert.DoesNotContain("图像加载失败", screen);
+                ArticleContentViewer.ClearLoadingStack();
             }
         }
 

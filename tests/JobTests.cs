@@ -261,14 +261,21 @@ namespace CNews.Tests
                 Elements =
                 {
                     new ArticleContentElement(ArticleContentElementType.Link, "文学城新闻", "http://www.wenxuecity.com/news/?a=1&b=2"),
-                    new ArticleContentElement(ArticleContentElementType.Link, "", "http://www.youtube.com/watch?v=abc123")
+                    new ArticleContentElement(ArticleContentElementType.Link, "", "http://www.youtube.com/watch?v=abc123"),
+                    new ArticleContentElement(ArticleContentElementType.Link, "", "http://www.youtube.com/watch?v=def456&feature=related"),
+                    new ArticleContentElement(ArticleContentElementType.Link, "", "http://www.youtube.com/v/ghi789?version=3")
                 }
             };
 
             string youtube = phone.Do("tap http://www.youtube.com/watch?v=abc123");
+            phone.Do("tap http://www.youtube.com/watch?v=def456");
+            phone.Do("tap http://www.youtube.com/v/ghi789");
             string browser = phone.Do("tap 文学城新闻");
 
+            Assert.DoesNotContain("北京今天下午迎来入夏以来的第一场雨", youtube);
             Assert.Contains("web browser task opens vnd.youtube:abc123?vndapp=youtube_mobile", youtube);
+            Assert.Contains("web browser task opens vnd.youtube:def456?vndapp=youtube_mobile&vndclient=mv-google&vndel=watch", phone.Shown);
+            Assert.Contains("web browser task opens vnd.youtube:ghi789?vndapp=youtube_mobile&vndclient=mv-google&vndel=watch", phone.Shown);
             Assert.Contains("==== /Control/EmBrowser.xaml?url=http://www.wenxuecity.com/news/?a=1&b=2", browser);
             Assert.Contains("(web page http://www.wenxuecity.com/news/?a=1&b=2)", browser);
         }

@@ -194,7 +194,8 @@ namespace CNews.Control
                     retryUsingSecondUrl = true;
                 }
 
-                LoadImage(retryUsingSecondUrl);
+                // a retry takes the second link past the cache; a manual load takes the default link
+                LoadImage(retryUsingSecondUrl || !_defaultLoadImageUrl1, retryUsingSecondUrl);
             }
             catch (Exception ex)
             {

@@ -114,11 +114,11 @@ namespace CNews.Control
 				SuperImage superImg = sender as SuperImage;
 				if (superImg == null) return;
 
+				curImgInLoading = null;
 				if (ManualLoadImage == false)
 				{
 					LoadNextImage();
 				}
-				curImgInLoading = null;
 				superImg.ImageFailedEvent -= new ImageDownloadHandler(superImg_ImageFailedEvent);
 
 			}
@@ -145,11 +145,11 @@ namespace CNews.Control
 
 					SwitchToManualLoadForImagesInStack();
 				}
+				curImgInLoading = null;
 				if (ManualLoadImage == false)
 				{
 					LoadNextImage();
 				}
-				curImgInLoading = null;
 
 				superImg.ImageOpenedEvent -= new ImageDownloadHandler(superImg_ImageOpenedEvent);
 			}

@@ -93,6 +93,7 @@ namespace CNews.Control
             try
             {
                 Elements.Clear();
+                RootPanel.Children.Clear();
 
                 #region Use parsed Elements in Post
 
@@ -206,6 +207,13 @@ namespace CNews.Control
                     {
                         id = link.Substring(bytesRead, link.Length - bytesRead);
                     }
+                }
+
+                // the id ends where further parameters begin
+                var end = id.IndexOfAny(new[] { '&', '?', '#' });
+                if (end >= 0)
+                {
+                    id = id.Substring(0, end);
                 }
             }
             catch (Exception ex)
