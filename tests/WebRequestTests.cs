@@ -84,7 +84,8 @@ namespace CNews.Tests
             }
             WebRequestHelper refused = Run(new HttpRequestData("http://127.0.0.1:" + TestServer.FreePort() + "/"));
             WebRequestHelper malformed = Run(new HttpRequestData("http://bad host/"));
-            WebRequestHelper noBody = Run(new HttpRequestData("http://127.0.0.1:" + TestServer.FreePort() + "/") { RequestMethod = "POST" });
+            // https: the stand-in phone waits for the answer to each http request that the process makes, and this one is never sent
+            WebRequestHelper noBody = Run(new HttpRequestData("https://127.0.0.1:" + TestServer.FreePort() + "/") { RequestMethod = "POST" });
 
             Assert.Null(refused.ResponseData.Response);
             Assert.NotNull(refused.ResponseData.InnerExpception);
