@@ -10,7 +10,7 @@ using Xunit;
 
 namespace CNews.Tests
 {
-    /// <summary>NewImageWrapper2's queue and its switch to manual load.</summary>
+    /// <summary>NewImageWrapper2's queue, a retry, and the switch to manual load.</summary>
     public class ImageTests
     {
         [Fact]
