@@ -229,7 +229,7 @@ namespace CNews.Control
             return new TextBlock()
             {
                 Width = 450,
-                FontSize = 25,
+                FontSize = DefaultFontSize,
                 FontWeight = this.FontWeight,
                 Text = text,
                 TextWrapping = TextWrapping.Wrap,

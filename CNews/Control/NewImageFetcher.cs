@@ -54,7 +54,7 @@ namespace CNews.Control
         {
             try
             {
-                string cacheFolder = isFromLocalSavedArticle ? "LocalStorage/images" : "temp/ImageCache";
+                string cacheFolder = isFromLocalSavedArticle ? Constants.Path_ArticleImageStorage : Constants.Path_ImageCache;
                 string hashString = Utilities.GetSHAHashString(originalUrl);
 
                 string fileExtension = (string.IsNullOrEmpty(this.fileExtension) ? ".jpg" : this.fileExtension);
@@ -187,7 +187,7 @@ namespace CNews.Control
             {
                 if (HasCleanedupCacheDirectory == false)
                 {
-                    Utilities.CleanDirectory("temp/ImageCache", 200);
+                    Utilities.CleanDirectory(Constants.Path_ImageCache, 200);
                     HasCleanedupCacheDirectory = true;
                 }
 
@@ -199,7 +199,7 @@ namespace CNews.Control
                 }
 
                 string fileName = Utilities.GetSHAHashString(originalUrl) + extension;
-                string cacheFolder = isFromLocalSavedArticle ? "LocalStorage/images" : "temp/ImageCache";
+                string cacheFolder = isFromLocalSavedArticle ? Constants.Path_ArticleImageStorage : Constants.Path_ImageCache;
 
                 if (Utilities.FileExists(cacheFolder, fileName))
                 {
