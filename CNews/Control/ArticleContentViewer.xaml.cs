@@ -136,8 +136,7 @@ namespace CNews.Control
             try
             {
                 var hpb = new HyperlinkButton();
-                var style = (Style)Application.Current.Resources["WrapPhoneHyperlinkButton"];
-                hpb.Style = style;
+                hpb.Style = (Style)Application.Current.Resources["WrapPhoneHyperlinkButton"];
                 hpb.Width = 460;
                 hpb.FontSize = DefaultFontSize;
                 hpb.Content = string.IsNullOrEmpty(content) ? link : content;

@@ -91,7 +91,7 @@ namespace CNews.Control
 
 				long mem = (long)DeviceExtendedProperties.GetValue("ApplicationCurrentMemoryUsage");
 
-				if (mem > (long)90 * (long)1024 * (long)1024 && StackWithImagesLoaded.Count > 0)
+				if (mem > 90 * 1024 * 1024 && StackWithImagesLoaded.Count > 0)
 				{
 					SuperImage firstImg = StackWithImagesLoaded[0];
 					firstImg.SwitchToManualLoad();
@@ -139,7 +139,7 @@ namespace CNews.Control
 
                 Logger.Log("Native image, Memory = " + mem);
 
-				if (mem >= (long)85 * 1024 * 1024 && ManualLoadImage == false)
+				if (mem >= 85 * 1024 * 1024 && ManualLoadImage == false)
 				{
 					ManualLoadImage = true;
 

@@ -97,7 +97,7 @@ namespace CNews.ViewModels
 
                 string htmlContent = null;
                 ArticleParser parser = null;
-                string curUrl = ((WebResponse)request.ResponseData.OriginalResponse).ResponseUri.AbsoluteUri;
+                string curUrl = request.ResponseData.OriginalResponse.ResponseUri.AbsoluteUri;
                 if (curUrl.Contains("6park.com"))
                 {
                     htmlContent = GBKEncoding.GBKEncoder.Read(byteArray, 0, byteArray.Length);
