@@ -13,18 +13,18 @@ namespace WelriTia.Utility
         }
         public static string Substring(this string str, string startTag, string endTag, StringComparison comparison)
         {
-            int index1 = str.IndexOf(startTag, comparison);
-            int index2 = index1 + startTag.Length;
-            if (index2 < startTag.Length) // negative check
+            int startTagIndex = str.IndexOf(startTag, comparison);
+            int textStart = startTagIndex + startTag.Length;
+            if (textStart < startTag.Length) // negative check
             {
                 return null;
             }
-            int index3 = str.IndexOf(endTag, index2, comparison);
-            if ((index3 < 0) || (index3 < index2)) // negative check
+            int endTagIndex = str.IndexOf(endTag, textStart, comparison);
+            if ((endTagIndex < 0) || (endTagIndex < textStart)) // negative check
             {
                 return null;
             }
-            return str.Substring(index2, index3 - index2);
+            return str.Substring(textStart, endTagIndex - textStart);
         }
 
 
@@ -36,18 +36,18 @@ namespace WelriTia.Utility
         public static string Substring(this string str, string startTag, string endTag, int startIndex, StringComparison comparison)
         {
             if (startIndex < 0) return null;
-            int index1 = str.IndexOf(startTag, startIndex, comparison);
-            int index2 = index1 + startTag.Length;
-            if (index1 < 0) // negative check
+            int startTagIndex = str.IndexOf(startTag, startIndex, comparison);
+            int textStart = startTagIndex + startTag.Length;
+            if (startTagIndex < 0) // negative check
             {
                 return null;
             }
-            int index3 = str.IndexOf(endTag, index2, comparison);
-            if ((index3 < 0) || (index3 < index2)) // negative check
+            int endTagIndex = str.IndexOf(endTag, textStart, comparison);
+            if ((endTagIndex < 0) || (endTagIndex < textStart)) // negative check
             {
                 return null;
             }
-            return str.Substring(index2, index3 - index2);
+            return str.Substring(textStart, endTagIndex - textStart);
         }
     }
 }

@@ -396,7 +396,7 @@ namespace WelriTia.Utility
             bool isError = true;
             try
             {
-                Stream stream = null, stream2 = null;
+                Stream stream = null, nextStream = null;
                 int bytesRead = 0;
                 lock (this.lockObj)
                 {
@@ -428,7 +428,7 @@ namespace WelriTia.Utility
                                 Array.Copy(readBuffer, temp, bytesRead);
                                 this.httpResponsesData.Response.AddRange(temp);
                             }
-                            stream2 = currentRequestState.ResponseStream;
+                            nextStream = currentRequestState.ResponseStream;
                         }
                         else
                         {
@@ -437,9 +437,9 @@ namespace WelriTia.Utility
                         }
                     }
                 }
-                if (stream2 != null)
+                if (nextStream != null)
                 {
-                    stream2.BeginRead(readBuffer, 0, READ_BUFFER_SIZE, new AsyncCallback(ResponseStreamDataReady), null);
+                    nextStream.BeginRead(readBuffer, 0, READ_BUFFER_SIZE, new AsyncCallback(ResponseStreamDataReady), null);
                     return;
                 }
             }
