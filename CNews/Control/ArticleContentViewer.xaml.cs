@@ -201,10 +201,10 @@ namespace CNews.Control
                 }
                 else if (link.ToLower().StartsWith(video))
                 {
-                    var bytesRead = video.Length;
-                    if (bytesRead < link.Length - 1)
+                    var idStart = video.Length;
+                    if (idStart < link.Length - 1)
                     {
-                        id = link.Substring(bytesRead, link.Length - bytesRead);
+                        id = link.Substring(idStart, link.Length - idStart);
                     }
                 }
 

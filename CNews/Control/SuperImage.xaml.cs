@@ -352,9 +352,9 @@ namespace CNews.Control
                 // For very heigh images, do special process
                 if (sourceHeight >= MaxImageHeight * 1.5)
                 {
-                    double X = sourceWidth > MaxImageWidth ? MaxImageWidth : sourceWidth;
+                    double width = sourceWidth > MaxImageWidth ? MaxImageWidth : sourceWidth;
 
-                    ratio = X / sourceWidth;
+                    ratio = width / sourceWidth;
                 }
 
                 // Never stretch small images
