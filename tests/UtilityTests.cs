@@ -4,7 +4,7 @@ using Xunit;
 
 namespace CNews.Tests
 {
-    /// <summary>The rules of Utilities and String_Extention that the jobs rest on.</summary>
+    /// <summary>The rules of Utilities and String_Extention that the features rest on.</summary>
     public class UtilityTests
     {
         [Fact]

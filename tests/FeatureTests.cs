@@ -18,8 +18,8 @@ using Xunit;
 
 namespace CNews.Tests
 {
-    /// <summary>One test a job of the plan, through the app on the stand-in phone.</summary>
-    public class JobTests
+    /// <summary>One test a feature: the app's through the app on the stand-in phone, then UtilityLib's.</summary>
+    public class FeatureTests
     {
         private const string SixPark = "留园网 - 新闻速递";
         private const string WenxueCity = "文学城 - 新闻直通车";
